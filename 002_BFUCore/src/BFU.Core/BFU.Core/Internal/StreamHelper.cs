@@ -219,8 +219,10 @@ namespace BFU.Core
         /// <param name="destFile">Stream to save the decompressed data to.</param>
         public void Decompress(long offset, long len, StreamHelper destFile)
         {
+            if (offset != -1)
+                stream.Seek(offset, SeekOrigin.Begin);
             using (GZipStream uncompressionStream = new GZipStream(stream, CompressionMode.Decompress, true))
-                CopyStream(uncompressionStream, offset, destFile.BaseStream, -1, len);
+                CopyStream(uncompressionStream, -1, destFile.BaseStream, -1, len);
         }
 
         /// <summary>
