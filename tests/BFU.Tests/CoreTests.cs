@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BFU.Core;
 using Xunit;
 
@@ -43,12 +44,12 @@ namespace BFU.Tests
         [Fact]
         public void ChunksOfAllSizesRebuildNewFile()
         {
-            byte[] oldData = Rand(200000, 4), newData = new byte[0];
-            newData = Edit(newData, 0, 0, oldData[..100]);                  // 1-byte length, 2-byte position
-            newData = Edit(newData, newData.Length, 0, Rand(300, 5));       // new data, 2-byte length
-            newData = Edit(newData, newData.Length, 0, oldData[100000..180000]); // 4-byte length and position
-            newData = Edit(newData, newData.Length, 0, Rand(20, 6));        // new data, 1-byte length
-            newData = Edit(newData, newData.Length, 0, oldData[500..1500]); // 2-byte length
+            byte[] oldData = Rand(200000, 4);
+            byte[] newData = oldData[..100]                 // 1-byte length, 2-byte position
+                .Concat(Rand(300, 5))                       // new data, 2-byte length
+                .Concat(oldData[100000..180000])            // 4-byte length and position
+                .Concat(Rand(20, 6))                        // new data, 1-byte length
+                .Concat(oldData[500..1500]).ToArray();      // 2-byte length
 
             byte[] patch = CreateAndApply(oldData, newData);
             Assert.Equal(1, PatchTypeOf(patch));
