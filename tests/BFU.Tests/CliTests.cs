@@ -56,15 +56,14 @@ namespace BFU.Tests
         public void ApplyRebuildsNewFileOrReportsError()
         {
             CreatePatch("p.bfu");
-            string patch = "-patch=" + PathOf("p.bfu");
-            Assert.Contains("Done!", Run("-apply", "-old=" + PathOf("old.bin"), "-new=" + PathOf("out.bin"), patch));
+            string patch = "-patch=" + PathOf("p.bfu"), old = "-old=" + PathOf("old.bin"), bad = "-new=" + PathOf("bad.bin");
+            Assert.Contains("Done!", Run("-apply", old, "-new=" + PathOf("out.bin"), patch));
             Assert.Equal(File.ReadAllBytes(PathOf("new.bin")), File.ReadAllBytes(PathOf("out.bin")));
 
             File.WriteAllBytes(PathOf("other.bin"), Rand(100000, 3));
-            Assert.Contains("Hash of old file is not correct", Run("-apply", "-old=" + PathOf("other.bin"), "-new=" + PathOf("bad.bin"), patch));
+            Assert.Contains("Hash of old file is not correct", Run("-apply", "-old=" + PathOf("other.bin"), bad, patch));
             Assert.False(File.Exists(PathOf("bad.bin")));
 
-            string old = "-old=" + PathOf("old.bin"), bad = "-new=" + PathOf("bad.bin");
             Assert.Contains("Could not read patchfile", Run("-apply", old, bad, "-patch=" + PathOf("missing")));
             File.WriteAllText(PathOf("text.bfu"), "not a patch");
             Assert.Contains("Unknown file version", Run("-apply", old, bad, "-patch=" + PathOf("text.bfu")));
