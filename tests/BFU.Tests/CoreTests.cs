@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using BFU.Core;
 using Xunit;
 
@@ -54,6 +55,21 @@ namespace BFU.Tests
             byte[] patch = CreateAndApply(oldData, newData);
             Assert.Equal(1, PatchTypeOf(patch));
             Assert.True(patch.Length < 1000);
+
+            // 8-byte lengths, as OldL8P2 (9) and NewL8 (15), are read as well
+            MemFile chunks = new MemFile(), patchFile = new MemFile();
+            byte[] newData8 = oldData[50..150].Concat(new byte[] { 1, 2, 3 }).ToArray();
+            chunks.Set(2u);
+            chunks.Set((byte)9); chunks.Set(100UL); chunks.Set((ushort)50);
+            chunks.Set((byte)15); chunks.Set(3UL); chunks.Set(new byte[] { 1, 2, 3 });
+            long chunksLen = chunks.Length;
+            chunks.Compress();
+            patchFile.Set(1u); patchFile.Set((byte)1); patchFile.Set(0xF1E011AAU);
+            patchFile.Set(MD5.HashData(oldData)); patchFile.Set(MD5.HashData(newData8));
+            patchFile.Set((ushort)1); patchFile.Set((ulong)chunksLen); patchFile.Set(chunks.GetBytesAll());
+            patchFile.ToDiskFile(PathOf("patch8"));
+            new FilePatchApply(PathOf("old"), PathOf("out8"), PathOf("patch8")).ApplyPatch();
+            Assert.Equal(newData8, File.ReadAllBytes(PathOf("out8")));
         }
 
         [Fact]

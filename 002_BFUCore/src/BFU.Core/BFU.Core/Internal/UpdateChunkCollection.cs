@@ -68,7 +68,7 @@ namespace BFU.Core
                     lenSize = 1;
                 else if (ei.Len < 65535)
                     lenSize = 2;
-                else if (ei.Len <= 0x100000000L)
+                else if (ei.Len < 0x100000000L)
                     lenSize = 4;
                 else
                     lenSize = 8;
@@ -172,11 +172,11 @@ namespace BFU.Core
                         break;
                     case ActionType.OldL4P8: lenSize = 4; oldStartPosSize = 8;
                         break;
-                    case ActionType.OldL8P2: lenSize = 5; oldStartPosSize = 2;
+                    case ActionType.OldL8P2: lenSize = 8; oldStartPosSize = 2;
                         break;
-                    case ActionType.OldL8P4: lenSize = 5; oldStartPosSize = 4;
+                    case ActionType.OldL8P4: lenSize = 8; oldStartPosSize = 4;
                         break;
-                    case ActionType.OldL8P8: lenSize = 5; oldStartPosSize = 8;
+                    case ActionType.OldL8P8: lenSize = 8; oldStartPosSize = 8;
                         break;
                     case ActionType.NewL1: lenSize = 1;
                         break;
