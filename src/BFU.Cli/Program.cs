@@ -64,7 +64,7 @@ namespace BFU.Cli
 
             if (bRet == true)
             {
-                Console.WriteLine("Test successful; patchsize = {0:0.00}KB!\n", (double)patchSize / (double)1024);
+                Console.WriteLine("Test successful; patchsize = {0:0.00}KB!\n", (double)patchSize / 1024);
             }
         }
 

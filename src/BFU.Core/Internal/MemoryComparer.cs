@@ -104,7 +104,7 @@ namespace BFU.Core
         public void BuildNewItems(UpdateChunkCollection updChunks, byte[] newData)
         {
             int j, updChunksCnt = updChunks.Count;
-            long curPos = 0, len;
+            long curPos = 0;
             UpdateChunkItem ei;
 
             for (j = 0; j < updChunksCnt; j++)

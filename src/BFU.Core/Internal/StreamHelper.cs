@@ -579,13 +579,13 @@ namespace BFU.Core
         {
             if (val == null)
             {
-                Set((Int32)(-1));
+                Set(-1);
             }
             else
             {
                 byte[] str = System.Text.Encoding.ASCII.GetBytes(val);
 
-                Set((Int32)str.Length);
+                Set(str.Length);
                 Write(str, 0, str.Length);
             }
         }
@@ -598,13 +598,13 @@ namespace BFU.Core
         {
             if (val == null)
             {
-                Set((Int32)(-1));
+                Set(-1);
             }
             else
             {
                 byte[] str = Encoding.UTF8.GetBytes(val);
 
-                Set((Int32)str.Length);
+                Set(str.Length);
                 Write(str, 0, str.Length);
             }
         }

@@ -135,7 +135,7 @@ namespace BFU.Core
         /// <param name="mFile">Stream to read from.</param>
         public void FromStreamHelper(StreamHelper mFile)
         {
-            uint vv, numChunks = (uint)mFile.GetUInt32();
+            uint vv, numChunks = mFile.GetUInt32();
 
             for (vv = 0; vv < numChunks; vv++)
             {
@@ -195,7 +195,7 @@ namespace BFU.Core
                 else if (lenSize == 2)
                     ei.Len = mFile.GetUInt16();
                 else if (lenSize == 4)
-                    ei.Len = (long)mFile.GetUInt32();
+                    ei.Len = mFile.GetUInt32();
                 else if (lenSize == 8)
                     ei.Len = (long)mFile.GetUInt64();
 
@@ -211,7 +211,7 @@ namespace BFU.Core
                     else if (oldStartPosSize == 2)
                         ei.OldStartPos = mFile.GetUInt16();
                     else if (oldStartPosSize == 4)
-                        ei.OldStartPos = (long)mFile.GetUInt32();
+                        ei.OldStartPos = mFile.GetUInt32();
                     else if (oldStartPosSize == 8)
                         ei.OldStartPos = (long)mFile.GetUInt64();
                 }
